@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using RigelMonitor.Collectors.Native;
 using RigelMonitor.Core.Calc;
 using RigelMonitor.Core.Gpu;
 using RigelMonitor.Core.Metrics;
