@@ -38,7 +38,7 @@ public sealed partial class AlertRuleViewModel : ObservableObject
     public string Unit => MetricKinds.UnitOf(Kind) switch
     {
         MetricUnit.Percent => "%",
-        MetricUnit.Megabytes => "MB",
+        MetricUnit.Bytes => "MB",
         _ => "MB/s",
     };
 

@@ -248,7 +248,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     private static AlertRule DefaultRule(MetricKind kind) => MetricKinds.UnitOf(kind) switch
     {
         MetricUnit.Percent => new AlertRule(kind, 90, false),
-        MetricUnit.Mebibytes => new AlertRule(kind, 4096, false),
+        MetricUnit.Bytes => new AlertRule(kind, 4096, false),
         _ => new AlertRule(kind, 100, false),
     };
 }

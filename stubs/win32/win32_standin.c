@@ -1,12 +1,9 @@
 /*
- * Stand-in for the Windows libraries the collectors bind to (kernel32, psapi, pdh, dxgi, nvml),
- * so the tests can run on Linux. The tests project builds this one file into its output folder
- * under each of those names.
- *
- * Process calls do the real work over /proc. The GPU is a device that can't be had here: PDH's
- * GPU counters, the DXGI adapters and the NVML devices come from gpu-standin.txt beside this
- * library, re-read at each PDH collect, DXGI factory creation and NVML init; with no file there
- * is no GPU. One line per item:
+ * Stand-in for the Windows libraries the collectors bind to, so the tests run on Linux: the tests
+ * project builds it into its output as kernel32.dll, psapi.dll, pdh.dll, dxgi.dll and nvml.dll.
+ * Process calls do the real work over /proc. The GPU (PDH counters, DXGI adapters, NVML devices)
+ * comes from gpu-standin.txt beside this library, re-read at each PDH collect, DXGI factory
+ * creation and NVML init; with no file there is no GPU. One line per item:
  *   adapter <luid high hex> <luid low hex> <dedicated bytes> <name>
  *   engine <pdh instance name> <utilization %>
  *   memory <pdh instance name> <dedicated bytes> <shared bytes>
@@ -27,8 +24,8 @@ typedef int BOOL;
 
 /* ---- kernel32 / psapi over /proc ---- */
 
-enum { PROCESS_HANDLE = 1, SNAPSHOT_HANDLE = 2 };
-typedef struct { int type; int pid; DIR *dir; } Handle;
+/* A process handle holds its pid; a snapshot handle, its walk over /proc. */
+typedef struct { int pid; DIR *dir; } Handle;
 
 typedef struct {
     uint32_t dwSize, cntUsage, th32ProcessID;
@@ -68,20 +65,13 @@ static int read_stat(int pid, char *name, size_t name_size, unsigned long long *
     return 1;
 }
 
-static void to_utf16(const char *s, WCHAR *out, size_t capacity, size_t *written)
+/* Widens to UTF-16 code units (the names and paths met here are ASCII); returns the length. */
+static size_t widen(const char *s, WCHAR *out, size_t capacity)
 {
     size_t n = 0;
-    const unsigned char *p = (const unsigned char *)s;
-    while (*p && n + 2 < capacity) {
-        uint32_t c = *p++;
-        int extra = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
-        if (extra) c &= 0x3F >> extra;
-        while (extra-- && (*p & 0xC0) == 0x80) c = c << 6 | (*p++ & 0x3F);
-        if (c >= 0x10000) { c -= 0x10000; out[n++] = 0xD800 | c >> 10; c = 0xDC00 | (c & 0x3FF); }
-        out[n++] = c;
-    }
+    for (; s[n] && n + 1 < capacity; n++) out[n] = (unsigned char)s[n];
     out[n] = 0;
-    if (written) *written = n;
+    return n;
 }
 
 Handle *OpenProcess(uint32_t rights, BOOL inherit, int pid)
@@ -90,7 +80,6 @@ Handle *OpenProcess(uint32_t rights, BOOL inherit, int pid)
     snprintf(path, sizeof path, "/proc/%d/stat", pid);
     if (pid <= 0 || access(path, R_OK) != 0) return NULL;
     Handle *h = calloc(1, sizeof *h);
-    h->type = PROCESS_HANDLE;
     h->pid = pid;
     return h;
 }
@@ -108,7 +97,6 @@ Handle *CreateToolhelp32Snapshot(uint32_t flags, uint32_t pid)
     DIR *dir = opendir("/proc");
     if (!dir) return (Handle *)(intptr_t)-1;
     Handle *h = calloc(1, sizeof *h);
-    h->type = SNAPSHOT_HANDLE;
     h->dir = dir;
     return h;
 }
@@ -125,7 +113,7 @@ BOOL Process32NextW(Handle *snapshot, PROCESSENTRY32W *entry)
         entry->th32ProcessID = pid;
         entry->th32ParentProcessID = f[4];
         entry->cntThreads = f[20];
-        to_utf16(name, entry->szExeFile, 260, NULL);
+        widen(name, entry->szExeFile, 260);
         return 1;
     }
     return 0;
@@ -215,9 +203,7 @@ BOOL QueryFullProcessImageNameW(Handle *h, uint32_t flags, WCHAR *buffer, uint32
     ssize_t n = h ? readlink(path, target, sizeof target - 1) : -1;
     if (n < 0 || (size_t)n >= *size) return 0;
     target[n] = 0;
-    size_t written;
-    to_utf16(target, buffer, *size, &written);
-    *size = written;
+    *size = widen(target, buffer, *size);
     return 1;
 }
 
@@ -317,8 +303,7 @@ uint32_t PdhGetFormattedCounterArrayW(intptr_t counter, uint32_t format, uint32_
     for (int i = 0; i < n; i++) {
         Line *l = nth_kind(kind, i);
         double value = l->v[counter == 3 ? 1 : 0];
-        size_t written;
-        to_utf16(l->name, names, 128, &written);
+        size_t written = widen(l->name, names, 128);
         items[i].name = names;
         items[i].status = 0;
         if (format & PDH_FMT_LARGE) items[i].value.l = (int64_t)value;
@@ -377,7 +362,7 @@ int32_t CreateDXGIFactory1(const void *riid, Factory **out)
     factory->vtbl = factory_vtbl;
     for (Line *l; factory->count < 16 && (l = nth_kind("adapter", factory->count));) {
         DXGI_ADAPTER_DESC1 *d = &factory->descs[factory->count++];
-        to_utf16(l->name, d->Description, 128, NULL);
+        widen(l->name, d->Description, 128);
         d->LuidHighPart = (int32_t)l->v[0];
         d->LuidLowPart = (uint32_t)l->v[1];
         d->DedicatedVideoMemory = (size_t)l->v[2];
