@@ -17,7 +17,7 @@ public partial class MainWindow : Window
         _main = main;
         _settings = settings;
         DataContext = main;
-        SettingsTab.DataContext = settings;
+        SettingsPanel.DataContext = settings;
     }
 
     // While CloseToTray is on, closing only hides the window; the tray's Exit ends the app.
