@@ -21,7 +21,7 @@ public static class NetCollector
     {
         using var parent = Process.GetProcessById(parentPid);
         using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
-        pipe.Connect((int)TimeSpan.FromSeconds(30).TotalMilliseconds);
+        pipe.Connect(TimeSpan.FromSeconds(30));
         using var writer = new StreamWriter(pipe);
 
         var totals = new Dictionary<int, NetTotals>();
