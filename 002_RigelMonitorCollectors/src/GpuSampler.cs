@@ -19,7 +19,8 @@ public sealed class GpuSampler : IDisposable
 
     private const uint PDH_MORE_DATA = 0x800007D2;
 
-    private byte[] _buffer = new byte[64 * 1024];
+    // Allocated pinned: the name pointers PDH writes into it are read after the call returns.
+    private byte[] _buffer = GC.AllocateArray<byte>(64 * 1024, pinned: true);
 
     public GpuSampler()
     {
@@ -143,7 +144,7 @@ public sealed class GpuSampler : IDisposable
         // that appear before the retry. The larger buffer is kept for later samples.
         if (status == PDH_MORE_DATA)
         {
-            _buffer = new byte[size + 4096];
+            _buffer = GC.AllocateArray<byte>((int)size + 4096, pinned: true);
             size = (uint)_buffer.Length;
             fixed (byte* p = _buffer)
             {
