@@ -36,6 +36,7 @@ public sealed class MonitorEngine : IDisposable
 
     private CancellationTokenSource? _cts;
     private PeriodicTimer? _timer;
+    private Task? _loop;
 
     // Target state machine (mutated only on the loop thread + SetTarget via lock)
     private TargetSpec? _target;
@@ -60,7 +61,7 @@ public sealed class MonitorEngine : IDisposable
             var timer = _timer;
             // The timer and token are captured locally so the loop keeps its own instances even
             // after Dispose nulls the field.
-            _ = Task.Run(() => LoopAsync(timer, ct), ct);
+            _loop = Task.Run(() => LoopAsync(timer, ct), ct);
         }
     }
 
@@ -295,6 +296,7 @@ public sealed class MonitorEngine : IDisposable
 
     public void Dispose()
     {
+        Task? loop;
         lock (_lock)
         {
             // Cancel ends the wait in LoopAsync; the catch there swallows the resulting
@@ -302,9 +304,17 @@ public sealed class MonitorEngine : IDisposable
             _cts?.Cancel();
             _timer?.Dispose();
             _cts = null;
+            loop = _loop;
         }
-        // Samplers are disposed outside the lock; a tick already in progress may still be using
-        // them.
+        // Samplers are disposed outside the lock, once a tick already in progress has finished.
+        try
+        {
+            loop?.Wait();
+        }
+        catch (AggregateException)
+        {
+            // The loop was cancelled before it began.
+        }
         Network.Dispose();
         _processes.Dispose();
         _self.Dispose();

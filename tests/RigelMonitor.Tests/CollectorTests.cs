@@ -95,6 +95,14 @@ public sealed class CollectorTests : IDisposable
 
         engine.Configure(TimeSpan.FromMilliseconds(100), includeChildren: true, autoReattach: true);
         await Next(engine, s => s.Sample.ProcessCount == 2);
+
+        // Dispose waits for a tick in progress before releasing the samplers.
+        var inTick = new ManualResetEventSlim();
+        var tickDone = false;
+        engine.SnapshotReady += _ => { inTick.Set(); Thread.Sleep(300); tickDone = true; };
+        inTick.Wait();
+        engine.Dispose();
+        Assert.True(tickDone);
     }
 
     [Fact]
