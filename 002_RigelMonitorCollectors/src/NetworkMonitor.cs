@@ -114,7 +114,12 @@ public sealed class NetworkMonitor : IDisposable
                 }
             }
 
-            SetState(NetworkState.Running);
+            // A Stop since the connection has set Off, which Running must not replace.
+            lock (_lock)
+            {
+                ct.ThrowIfCancellationRequested();
+                SetState(NetworkState.Running);
+            }
 
             // Reads until the helper closes its end of the pipe or we are cancelled.
             using var reader = new StreamReader(server);
