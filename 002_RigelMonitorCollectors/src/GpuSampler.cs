@@ -26,9 +26,7 @@ public sealed class GpuSampler : IDisposable
     {
         try
         {
-            Adapters = Dxgi.EnumerateAdapters()
-                .Select(static a => new GpuAdapter(a.Luid, a.Name, a.DedicatedVideoMemory))
-                .ToList();
+            Adapters = Dxgi.EnumerateAdapters();
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or SEHException)
         {

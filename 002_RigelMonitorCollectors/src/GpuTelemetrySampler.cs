@@ -42,10 +42,8 @@ public sealed class GpuTelemetrySampler : IDisposable
         // skipped, so list positions need not match NVML indices.
         for (int i = 0; i < _nvml.DeviceCount(); i++)
         {
-            nint? handle = _nvml.Device(i);
-            if (handle != null)
+            if (_nvml.Device(i) is nint device)
             {
-                nint device = (nint)handle;
                 Nvml.Memory? memory = _nvml.GetMemory(device);
                 scalars.Add(new GpuTelemetry(
                     _nvml.Name(device),
@@ -57,8 +55,8 @@ public sealed class GpuTelemetrySampler : IDisposable
 
                     // Whole-GPU busy%.
                     Utilization: _nvml.GetUtilization(device) is { } util ? util.Gpu : null,
-                    MemoryUsed: memory is { } memInfo ? (long)memInfo.Used : null,
-                    MemoryTotal: memory is { } memInfo2 ? (long)memInfo2.Total : null));
+                    MemoryUsed: (long?)memory?.Used,
+                    MemoryTotal: (long?)memory?.Total));
             }
         }
 

@@ -95,7 +95,7 @@ public sealed class MonitorEngine : IDisposable
     private async Task LoopAsync(PeriodicTimer timer, CancellationToken ct)
     {
         // The first sample is taken at once rather than after one full interval.
-        Tick(); // immediate first sample
+        Tick();
         try
         {
             while (await timer.WaitForNextTickAsync(ct).ConfigureAwait(false))
